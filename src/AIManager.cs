@@ -6,37 +6,6 @@ using Unity.Collections;
 using Unity.Mathematics;
 using Unity.Burst;
 
-public struct ShotJobData
-{
-    public float force;
-    public float angle;
-    public float rotation;
-    public float score;
-    public float debug_BaseScore;
-    public float debug_AttackBonus;
-    public float debug_Penalty;
-    public Vector3 finalShooterPos;
-    public bool shooterOut;
-}
-
-public struct StonePhysicsData
-{
-    public Vector3 position;
-    public Vector3 initialPosition;
-    public Vector3 velocity;
-    public float angularVelocityY;
-    public bool isMoving;
-    public float v0Mag;
-    public bool isOut;
-    public StoneController.Team team;
-}
-
-public struct StoneResultData
-{
-    public Vector3 finalPosition;
-    public bool isOut;
-}
-
 [System.Serializable]
 public class SimulatedStone
 {
