@@ -36,7 +36,10 @@ public class JobTests
         var camera = game.Scene.Objects["MainCamera"].transform;
         game.Do("click Set", "wait 2");
         Assert.Equal(State.ReadyToLaunch, game.Manager.CurrentGameState);
-        game.Do("click Shot", "wait 2");
+        game.Do("drag 40 -20");
+        Assert.Equal(0.1f, game.Manager.currentLaunchDirectionX, 4);
+        Assert.Equal(11.76f, game.Manager.currentLaunchForce, 4);
+        game.Do("set directionSlider 0", "set LaunchForceSlider 11.86", "click Shot", "wait 2");
         Assert.True(camera.position.z > -30f);
         game.Do("wait 38");
 
