@@ -296,8 +296,8 @@ public class EvolutionManager : MonoBehaviour
                           : isStopRequested         ? "Stopped by User"
                           : "Finished";
             Debug.Log($"<color=red>[Evolution] Learning Stopped: {reason}</color>");
-            SetVisualState(true);
             isEvolutionActive = false;
+            SetVisualState(true);
 
             // 完了または停止後に停止ボタンを非表示
             if (stopEvolutionButton != null)

@@ -295,6 +295,7 @@ public class JobTests
         game.Do("click EvolutionButton", "wait 5");
 
         Assert.False(game.Scene.Evolution.isEvolutionActive);
+        Assert.All(UnityEngine.Object.FindObjectsByType<StoneController>(FindObjectsSortMode.None), s => Assert.True(s.enabled && s.GetComponent<MeshRenderer>().enabled));
         var files = Directory.GetFiles(game.DataPath, "*.csv").Select(Path.GetFileName).OrderBy(f => f);
         Assert.Equal(new[] { "Hammer_Gen1_Results.csv", "Hammer_Gen2_Results.csv", "Lead_Gen1_Results.csv", "Lead_Gen2_Results.csv" }, files);
         string header = File.ReadLines(Path.Combine(game.DataPath, "Lead_Gen2_Results.csv")).First();
