@@ -69,8 +69,6 @@ public class Scene
         return slider;
     }
 
-    private GameObject Panel(string name, GameObject parent) => Make(name, parent);
-
     private InputActionReference Action(string name)
     {
         if (!Actions.TryGetValue(name, out var action)) Actions[name] = action = new InputAction(name);
@@ -233,13 +231,13 @@ public class Scene
         ui.LoadButton = Button("LoadButton", canvas, "Load");
         ui.MenuOpenButton = Button("MenuOpenButton", canvas, "Menu");
         ui.VolumeOpenButton = Button("VolumeOpenButton", canvas, "Volume");
-        ui.MessagePanel = Panel("MessagePanel", canvas);
+        ui.MessagePanel = Make("MessagePanel", canvas);
         ui.MessageText = Text("MessageText", ui.MessagePanel);
-        ui.FGZIndicatorPanel = Panel("FGZIndicatorPanel", canvas);
-        sm.AIStatusDisplay = Panel("AIStatusDisplay", canvas);
+        ui.FGZIndicatorPanel = Make("FGZIndicatorPanel", canvas);
+        sm.AIStatusDisplay = Make("AIStatusDisplay", canvas);
         var aiVsAi = Button("AIVsAIButton", canvas, "AI vs AI");
 
-        ui.MenuPanel = Panel("MenuPanel", canvas);
+        ui.MenuPanel = Make("MenuPanel", canvas);
         ui.MenuCloseButton = Button("MenuCloseButton", ui.MenuPanel, "Close");
         ui.RelocateButton = Button("RelocateButton", ui.MenuPanel, "Undo");
         ui.ConcedeButton = Button("ConcedeButton", ui.MenuPanel, "Concede");
@@ -247,37 +245,37 @@ public class Scene
         ui.SaveButton = Button("SaveButton", ui.MenuPanel, "Save");
         ui.menuButtons = new[] { ui.MenuCloseButton, ui.RelocateButton, ui.ConcedeButton, ui.QuitButton, ui.SaveButton };
 
-        ui.QuitConfirmPanel = Panel("QuitConfirmPanel", canvas);
+        ui.QuitConfirmPanel = Make("QuitConfirmPanel", canvas);
         ui.QuitConfirmOKButton = Button("QuitConfirmOKButton", ui.QuitConfirmPanel, "OK");
         ui.QuitConfirmCancelButton = Button("QuitConfirmCancelButton", ui.QuitConfirmPanel, "Cancel");
-        ui.ConcedePanel = Panel("ConcedePanel", canvas);
+        ui.ConcedePanel = Make("ConcedePanel", canvas);
         ui.ConcedeOKButton = Button("ConcedeOKButton", ui.ConcedePanel, "OK");
         ui.ConcedeCancelButton = Button("ConcedeCancelButton", ui.ConcedePanel, "Cancel");
-        ui.UndoConfirmPanel = Panel("UndoConfirmPanel", canvas);
+        ui.UndoConfirmPanel = Make("UndoConfirmPanel", canvas);
         ui.UndoOKButton = Button("UndoOKButton", ui.UndoConfirmPanel, "OK");
         ui.UndoCancelButton = Button("UndoCancelButton", ui.UndoConfirmPanel, "Cancel");
-        ui.FGZPanel = Panel("FGZPanel", canvas);
+        ui.FGZPanel = Make("FGZPanel", canvas);
         ui.FGZOkButton = Button("FGZOkButton", ui.FGZPanel, "Penalty");
         ui.FGZUndoButton = Button("FGZUndoButton", ui.FGZPanel, "Undo");
-        ui.NoTickPanel = Panel("NoTickPanel", canvas);
+        ui.NoTickPanel = Make("NoTickPanel", canvas);
         ui.NoTickMessageText = Text("NoTickMessageText", ui.NoTickPanel);
         ui.NoTickOkButton = Button("NoTickOkButton", ui.NoTickPanel, "Penalty");
         ui.NoTickContinueButton = Button("NoTickContinueButton", ui.NoTickPanel, "Continue");
         ui.NoTickUndoButton = Button("NoTickUndoButton", ui.NoTickPanel, "Undo");
-        ui.NextEndPanel = Panel("NextEndPanel", canvas);
+        ui.NextEndPanel = Make("NextEndPanel", canvas);
         ui.NextEndOKButton = Button("NextEndOKButton", ui.NextEndPanel, "Next End");
-        ui.VictoryPanel = Panel("VictoryPanel", canvas);
+        ui.VictoryPanel = Make("VictoryPanel", canvas);
         ui.WinnerText = Text("WinnerText", ui.VictoryPanel);
         ui.RematchButton = Button("RematchButton", ui.VictoryPanel, "Rematch");
         ui.ExitButton = Button("ExitButton", ui.VictoryPanel, "Exit");
         ui.victoryParticle = Make("victoryParticle").AddComponent<ParticleSystem>();
 
-        ui.VolumeSettingsPanel = Panel("VolumeSettingsPanel", canvas);
+        ui.VolumeSettingsPanel = Make("VolumeSettingsPanel", canvas);
         ui.BGMVolumeSlider = Slider("BGMVolumeSlider", ui.VolumeSettingsPanel, 0f, 1f);
         ui.SEVolumeSlider = Slider("SEVolumeSlider", ui.VolumeSettingsPanel, 0f, 1f);
         ui.VolumeCloseButton = Button("VolumeCloseButton", ui.VolumeSettingsPanel, "Close");
 
-        ui.SettingsPanel = Panel("SettingsPanel", canvas);
+        ui.SettingsPanel = Make("SettingsPanel", canvas);
         ui.StoneCountSlider = Slider("StoneCountSlider", ui.SettingsPanel, 1f, 8f, true);
         ui.StoneCountText = Text("StoneCountText", ui.SettingsPanel, sm.MaxStonesPerTeam.ToString());
         ui.EndCountSlider = Slider("EndCountSlider", ui.SettingsPanel, 1f, 10f, true);
@@ -289,9 +287,9 @@ public class Scene
         ui.SettingsOKButton = Button("SettingsOKButton", ui.SettingsPanel, "OK");
         var evolutionButton = Button("EvolutionButton", ui.SettingsPanel, "Evolution");
 
-        ui.TitlePanel = Panel("TitlePanel", canvas);
+        ui.TitlePanel = Make("TitlePanel", canvas);
         ui.TitlePromptText = Text("TitlePromptText", ui.TitlePanel, "Press Enter");
-        ui.StartPanel = Panel("StartPanel", ui.TitlePanel);
+        ui.StartPanel = Make("StartPanel", ui.TitlePanel);
         ui.TitleStartButton = Button("TitleStartButton", ui.StartPanel, "Start");
         ui.TitleExitButton = Button("TitleExitButton", ui.StartPanel, "Exit");
 
@@ -299,7 +297,7 @@ public class Scene
         SaveLoad = Make("SaveLoadManager").AddComponent<SaveLoadManager>();
         SaveLoad.stoneManager = sm;
         ui.saveLoadManager = SaveLoad;
-        SaveLoad.LoadGamePanel = Panel("LoadGamePanel", canvas);
+        SaveLoad.LoadGamePanel = Make("LoadGamePanel", canvas);
         SaveLoad.FileListContent = Make("FileListContent", SaveLoad.LoadGamePanel).transform;
         SaveLoad.FileListItemPrefab = fileItem;
         SaveLoad.CloseLoadPanelButton = Button("CloseLoadPanelButton", SaveLoad.LoadGamePanel, "Close");
