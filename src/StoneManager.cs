@@ -1164,7 +1164,6 @@ public class StoneManager : MonoBehaviour
         if (outcome == null) return;
         isProcessingFinish = false;
         bool wasRedTurn = isRedTurn;
-        if (isRedTurn) redStonesThrown++; else yellowStonesThrown++;
         foreach (var sim in outcome)
         {
             if (sim.name == "Shooter")
@@ -1205,6 +1204,7 @@ public class StoneManager : MonoBehaviour
                 }
             }
         }
+        if (wasRedTurn) redStonesThrown++; else yellowStonesThrown++;
 
         string sideName = wasRedTurn ? "先攻(赤)" : "後攻(黄)";
         // Assumes evolutionManager is set. This path is only reached from AITurnRoutine while

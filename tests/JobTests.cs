@@ -289,13 +289,16 @@ public class JobTests
     [Fact]
     public void Evolution_plays_the_populations_and_writes_a_csv_per_generation_up_to_the_maximum()
     {
-        var game = new Game("click Start", "set StoneCountSlider 1");
+        var game = new Game("click Start", "set StoneCountSlider 2");
         game.Scene.Evolution.populationSize = 2;
         game.Scene.Evolution.maxGenerations = 2;
         game.Do("click EvolutionButton", "wait 5");
 
         Assert.False(game.Scene.Evolution.isEvolutionActive);
         Assert.All(UnityEngine.Object.FindObjectsByType<StoneController>(FindObjectsSortMode.None), s => Assert.True(s.enabled && s.GetComponent<MeshRenderer>().enabled));
+        var stock = UnityEngine.Object.FindObjectsByType<StoneController>(FindObjectsSortMode.None).Where(s => s.name.Contains("Stock_"));
+        Assert.Equal(4, stock.Count());
+        Assert.All(stock, s => Assert.NotEqual(game.Manager.StoneSpawnPosition.z, s.transform.position.z));
         var files = Directory.GetFiles(game.DataPath, "*.csv").Select(Path.GetFileName).OrderBy(f => f);
         Assert.Equal(new[] { "Hammer_Gen1_Results.csv", "Hammer_Gen2_Results.csv", "Lead_Gen1_Results.csv", "Lead_Gen2_Results.csv" }, files);
         string header = File.ReadLines(Path.Combine(game.DataPath, "Lead_Gen2_Results.csv")).First();
