@@ -151,8 +151,8 @@ public struct StoneSimulationJob : IJobParallelFor
                             Vector3 impulse = n * (-(1.0f + 0.98f) * vAlong * 0.5f);
                             stonesPtr[i].velocity += impulse;
                             stonesPtr[j].velocity -= impulse;
-                            // Only j is re-woken. Stone i gets velocity too, but its isMoving is
-                            // left as it was.
+                            // Both stones are re-woken, so a resting stone that is struck moves.
+                            stonesPtr[i].isMoving = true;
                             stonesPtr[j].isMoving = true;
                         }
                     }

@@ -33,9 +33,9 @@ public class AudioManager : MonoBehaviour
     /// </summary>
     public void PlayBGM(AudioClip clip, bool loop = true)
     {
-        // Requesting the clip already loaded is a no-op, so it neither restarts it nor changes its
-        // loop setting.
-        if (clip == null || audioSource.clip == clip) return; // 同じ曲なら変更しない
+        // Requesting the clip already playing is a no-op, so it neither restarts it nor changes its
+        // loop setting; a stopped clip is played again.
+        if (clip == null || (audioSource.clip == clip && audioSource.isPlaying)) return; // 同じ曲なら変更しない
 
         audioSource.Stop();
         audioSource.clip = clip;

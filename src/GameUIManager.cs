@@ -401,6 +401,7 @@ public class GameUIManager : MonoBehaviour
                 VolumeOpenButton.onClick.AddListener(() =>
                 {
                     VolumeSettingsPanel?.SetActive(true);
+                    currentSettingsIndex = 0;
                     // During Throwing the message is blanked on refresh so the message panel hides
                     // behind the volume dialog.
                     RefreshUI(stoneManager.CurrentGameState, stoneManager.CurrentGameState == StoneManager.GameState.Throwing ? "" : MessageText.text);
@@ -504,9 +505,9 @@ public class GameUIManager : MonoBehaviour
                     if (isDraw) StopVictoryEffects();
                     else if (AudioManager.Instance != null) AudioManager.Instance.PlayBGM(AudioManager.Instance.victoryBGM, true);
 
-                    // The handler is called directly rather than through stoneManager, so the game
-                    // state itself is not switched to GameFinished here.
-                    OnGameStateChangedHandler(StoneManager.GameState.GameFinished, endMessage);
+                    // The game state itself is switched to GameFinished, so later refreshes keep the
+                    // victory panel.
+                    stoneManager.Concede(endMessage);
                 });
             }
             if (ConcedeCancelButton != null)
@@ -938,6 +939,7 @@ public class GameUIManager : MonoBehaviour
         }
 
         // 8. 標準メニューパネル巡回（終了確認子パネルが開いていない時のみ到達する）
+        if (MenuPanel == null || !MenuPanel.activeSelf) return;
         if (Mathf.Abs(navInput.y) > settingsInputThreshold)
         {
             if (canChangeMenuVertical)
@@ -1170,9 +1172,9 @@ public class GameUIManager : MonoBehaviour
                 }
             }
 
-            // Shoulder buttons change rotation only in ReadyToLaunch, matching the interactable
-            // rule for the on-screen rotation buttons.
-            if (stoneManager != null && stoneManager.CurrentGameState == StoneManager.GameState.ReadyToLaunch)
+            // Shoulder buttons change rotation only in ReadyToLaunch on a human turn, matching the
+            // interactable rule for the on-screen rotation buttons.
+            if (stoneManager != null && stoneManager.CurrentGameState == StoneManager.GameState.ReadyToLaunch && !stoneManager.IsAITurn())
             {
                 bool triggerLeft = (rotateLeftAction != null && rotateLeftAction.action.WasPressedThisFrame()) ||
                                    (Gamepad.current != null && Gamepad.current.leftShoulder.wasPressedThisFrame);

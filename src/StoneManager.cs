@@ -957,6 +957,8 @@ public class StoneManager : MonoBehaviour
         CheckAndStartAITurn();
     }
 
+    public void Concede(string message) { currentGameState = GameState.GameFinished; InvokeStateChange(currentGameState, message); }
+
     public void ResetEnd() {
         ResetEndInternalOnly(); SpawnStockStones(0, 0); StartPlayBGM(); SetRankDisplay(false);
         currentGameState = GameState.ReadyToPrepare; InvokeStateChange(currentGameState, NextPrepareMessage);

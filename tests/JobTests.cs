@@ -210,6 +210,9 @@ public class JobTests
         Assert.True(game.UI.VictoryPanel.activeSelf);
         Assert.StartsWith("引き分け", game.UI.WinnerText.text);
         Assert.Equal(-20.38f, game.Scene.Objects["MainCamera"].transform.position.z, 2);
+        game.Do("click VolumeOpenButton", "click VolumeCloseButton");
+        Assert.Equal(State.GameFinished, game.Manager.CurrentGameState);
+        Assert.True(game.UI.VictoryPanel.activeSelf);
     }
 
     [Fact]
@@ -246,6 +249,11 @@ public class JobTests
         Assert.Equal(0, game.Manager.YellowStonesThrown);
         Assert.False(game.Manager.IsRedTurn);
         Assert.Equal("Game Loaded!", game.Scene.SaveLoad.StatusText.text);
+
+        game.Do("click LoadButton");
+        for (int i = 0; i < 4; i++) game.Do("input moveAction 0 -1", "input moveAction 0 0");
+        game.Do("key enter");
+        Assert.Equal("Game Loaded!", game.Scene.SaveLoad.StatusText.text);
     }
 
     [Fact]
@@ -262,6 +270,10 @@ public class JobTests
         Assert.Equal(0.2f, bgm.volume, 3);
         Assert.Equal(0.3f, game.Scene.Audio.seVolume, 3);
         Assert.False(game.UI.VolumeSettingsPanel.activeSelf);
+
+        game.Scene.Audio.StopBGM();
+        game.Scene.Audio.PlayBGM(bgm.clip);
+        Assert.True(bgm.isPlaying);
     }
 
     [Fact]

@@ -103,30 +103,39 @@ public class RuleTests
         Assert.DoesNotContain(late.Stones(Team.Red), s => s.name == "Board_0");
     }
 
-    [Fact]
-    public void The_shot_search_rejects_a_hit_thinner_than_the_unstable_threshold()
+    /// <summary>Runs the shot search's simulation of one candidate from the hack over the given board stones.</summary>
+    private static (float score, StoneResultData[] stones) Simulate(float force, float threshold, params StonePhysicsData[] board)
     {
-        float Score(float threshold)
+        var candidates = new NativeArray<ShotJobData>(1, Allocator.TempJob);
+        candidates[0] = new ShotJobData { force = force, angle = 0f, rotation = 0f };
+        var stones = new NativeArray<StonePhysicsData>(board.Length + 1, Allocator.TempJob);
+        stones[0] = new StonePhysicsData { position = new Vector3(0f, 0.055f, -38f), team = Team.Red, isMoving = true };
+        for (int i = 0; i < board.Length; i++) stones[i + 1] = board[i];
+        var results = new NativeArray<ShotJobData>(1, Allocator.TempJob);
+        var stoneResults = new NativeArray<StoneResultData>(17, Allocator.TempJob);
+        var job = new StoneSimulationJob
         {
-            var candidates = new NativeArray<ShotJobData>(1, Allocator.TempJob);
-            candidates[0] = new ShotJobData { force = 12f, angle = 0f, rotation = 0f };
-            var stones = new NativeArray<StonePhysicsData>(2, Allocator.TempJob);
-            stones[0] = new StonePhysicsData { position = new Vector3(0f, 0.055f, -38f), team = Team.Red, isMoving = true };
-            stones[1] = new StonePhysicsData { position = new Vector3(0.1f, 0.055f, -20f), team = Team.Yellow };
-            var results = new NativeArray<ShotJobData>(1, Allocator.TempJob);
-            var job = new StoneSimulationJob
-            {
-                candidates = candidates, initialStones = stones, numStones = 2, dt = 0.02f,
-                friction = 0.99586f, qDrag = 0.01f, rotDamping = 0.02f, curlBase = 0.03f, v0Min = 11f, v0Max = 15f, curlDampingScale = 1f,
-                lowSpeedThreshold = 0.2f, lowSpeedBrake = 0.2f, backLineZ = 1.984f, houseRadiusSq = 3.9f, maxLaunchForce = 13.8f,
-                unstableThreshold = threshold, safetyMarginSq = 0.09f, myTeam = Team.Red, totalStonesThrown = 6,
-                results = results, stoneResults = new NativeArray<StoneResultData>(17, Allocator.TempJob)
-            };
-            job.Schedule(1, 64).Complete();
-            return results[0].score;
-        }
-        Assert.Equal(-1000000f, Score(1f));
-        Assert.True(Score(0.25f) > -1000000f);
+            candidates = candidates, initialStones = stones, numStones = stones.Length, dt = 0.02f,
+            friction = 0.99586f, qDrag = 0.01f, rotDamping = 0.02f, curlBase = 0.03f, v0Min = 11f, v0Max = 15f, curlDampingScale = 1f,
+            lowSpeedThreshold = 0.2f, lowSpeedBrake = 0.2f, backLineZ = 1.984f, houseRadiusSq = 3.9f, maxLaunchForce = 13.8f,
+            unstableThreshold = threshold, safetyMarginSq = 0.09f, myTeam = Team.Red, totalStonesThrown = 6,
+            results = results, stoneResults = stoneResults
+        };
+        job.Schedule(1, 64).Complete();
+        return (results[0].score, Enumerable.Range(0, stones.Length).Select(i => stoneResults[i]).ToArray());
+    }
+
+    private static StonePhysicsData Resting(Team team, float x, float z) => new StonePhysicsData { position = new Vector3(x, 0.055f, z), team = team };
+
+    [Fact]
+    public void The_shot_search_rejects_a_hit_thinner_than_the_unstable_threshold_and_moves_every_struck_stone()
+    {
+        Assert.Equal(-1000000f, Simulate(12f, 1f, Resting(Team.Yellow, 0.1f, -20f)).score);
+        Assert.True(Simulate(12f, 0.25f, Resting(Team.Yellow, 0.1f, -20f)).score > -1000000f);
+
+        // The shooter strikes the second board stone, which runs on into the first one, resting behind it.
+        var chain = Simulate(13.8f, 0.25f, Resting(Team.Yellow, 0f, -1f), Resting(Team.Yellow, 0f, -3f));
+        Assert.True(chain.stones[1].finalPosition.z > -0.5f);
     }
 
     [Fact]
