@@ -166,12 +166,12 @@ public struct StoneSimulationJob : IJobParallelFor
         if (!isUnstable && safetyMarginSq > 0.091f)
         {
             float hr = math.sqrt(houseRadiusSq);
-            for (int skp = 1; skp < numStones; skp++)
+            for (int i = 1; i < numStones; i++)
             {
-                if (initialStones[skp].position.z >= -hr) continue;
+                if (initialStones[i].position.z >= -hr) continue;
                 int j = 0;
-                // The pair index is 0 * 17 + skp, the shooter against stone skp.
-                float minD = minDists[j * 17 + skp];
+                // The pair index is 0 * 17 + i, the shooter against stone i.
+                float minD = minDists[j * 17 + i];
                 if (minD > 0.09f && minD < safetyMarginSq) { isUnstable = true; break; }
             }
         }
@@ -436,8 +436,8 @@ public class AIManager : MonoBehaviour
         
         // Only stones still in play and beyond z = -35 are simulated, so thrown stones near the
         // hack are left out. More than 16 of them would overflow the job's 17-slot buffers.
-        var om = UnityEngine.Object.FindObjectsByType<StoneController>(FindObjectsSortMode.None).Where(st => st != null && !st.IsOut && st.transform.position.z > -35f).ToList();
-        var init = new NativeArray<StonePhysicsData>(om.Count + 1, Allocator.TempJob);
+        var boardStones = UnityEngine.Object.FindObjectsByType<StoneController>(FindObjectsSortMode.None).Where(st => st != null && !st.IsOut && st.transform.position.z > -35f).ToList();
+        var init = new NativeArray<StonePhysicsData>(boardStones.Count + 1, Allocator.TempJob);
         var sRes = new NativeArray<StoneResultData>(count * 17, Allocator.TempJob);
 
         try
@@ -446,13 +446,13 @@ public class AIManager : MonoBehaviour
                 ca[i] = new ShotJobData { force = candidates[i].force, angle = candidates[i].angle, rotation = candidates[i].rotation };
 
             init[0] = new StonePhysicsData { position = stoneManager.StoneSpawnPosition, team = myTeam, isMoving = true };
-            for (int i = 0; i < om.Count; i++)
-                init[i + 1] = new StonePhysicsData { position = om[i].transform.position, team = om[i].MyTeam, isMoving = false };
+            for (int i = 0; i < boardStones.Count; i++)
+                init[i + 1] = new StonePhysicsData { position = boardStones[i].transform.position, team = boardStones[i].MyTeam, isMoving = false };
 
             var ps = stoneManager.stoneSettings;
             // 0.3 is the contact distance, and the margin is added on top of it.
             float currentSafetyDist = 0.3f + RouteSafetyMargin;
-            var job = new StoneSimulationJob { candidates = ca, initialStones = init, numStones = om.Count + 1, dt = Time.fixedDeltaTime,
+            var job = new StoneSimulationJob { candidates = ca, initialStones = init, numStones = boardStones.Count + 1, dt = Time.fixedDeltaTime,
                 friction = ps.FrictionFactor, qDrag = ps.QuadraticDragCoefficient, rotDamping = ps.RotationDampingFactor, curlBase = ps.CurlFactor,
                 v0Min = ps.V0MinForDamping, v0Max = ps.V0MaxForDamping, curlDampingScale = ps.CurlDampingScale, lowSpeedThreshold = ps.LowSpeedThreshold,
                 lowSpeedBrake = ps.LowSpeedBrakeScale, backLineZ = ps.BackLineZ,
@@ -483,7 +483,7 @@ public class AIManager : MonoBehaviour
                     best.debug_Penalty = res[i].debug_Penalty;
                     best.outcome = new List<SimulatedStone>();
                     int off = i * 17;
-                    for (int j = 0; j < job.numStones; j++) best.outcome.Add(new SimulatedStone { name = (j == 0) ? "Shooter" : om[j - 1].name, position = sRes[off + j].finalPosition, isOut = sRes[off + j].isOut, team = (j == 0) ? myTeam : om[j - 1].MyTeam });
+                    for (int j = 0; j < job.numStones; j++) best.outcome.Add(new SimulatedStone { name = (j == 0) ? "Shooter" : boardStones[j - 1].name, position = sRes[off + j].finalPosition, isOut = sRes[off + j].isOut, team = (j == 0) ? myTeam : boardStones[j - 1].MyTeam });
                 }
             }
             return best;

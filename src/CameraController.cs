@@ -73,8 +73,8 @@ public class CameraController : MonoBehaviour
 
         // The stone's world z is the distance down the sheet; x and height stay fixed so only
         // forward motion is tracked.
-        float currentStoneY = targetStoneController.transform.position.z;
-        Vector3 targetPosition = new Vector3(0, initialPositionY, currentStoneY + followOffset.z);
+        float currentStoneZ = targetStoneController.transform.position.z;
+        Vector3 targetPosition = new Vector3(0, initialPositionY, currentStoneZ + followOffset.z);
         transform.position = Vector3.Lerp(transform.position, targetPosition, smoothSpeed * Time.deltaTime);
 
         // 演絶目的でビジュアルを切ってもカメラ角度だけは勝手に変わらないように固定化

@@ -349,11 +349,11 @@ public class GameUIManager : MonoBehaviour
             if (AILevelSlider != null)
             {
                 AILevelSlider.minValue = 0f; AILevelSlider.maxValue = 1f; AILevelSlider.wholeNumbers = true;
-                AIManager aiParams = FindFirstObjectByType<AIManager>();
-                if (aiParams != null)
+                AIManager aiManager = FindFirstObjectByType<AIManager>();
+                if (aiManager != null)
                 {
-                    AILevelSlider.value = aiParams.AILevel;
-                    AILevelSlider.onValueChanged.AddListener((float v) => { aiParams.AILevel = (int)v; });
+                    AILevelSlider.value = aiManager.AILevel;
+                    AILevelSlider.onValueChanged.AddListener((float v) => { aiManager.AILevel = (int)v; });
                 }
             }
 
@@ -1484,12 +1484,12 @@ public class GameUIManager : MonoBehaviour
     }
 
     /// <summary>
-    /// c true highlights right rotation; false highlights left.
+    /// cw true highlights right rotation; false highlights left.
     /// </summary>
-    private void UpdateRotationButtonVisuals(bool c)
+    private void UpdateRotationButtonVisuals(bool cw)
     {
-        if (LeftRotationButton) LeftRotationButton.image.color = !c ? SelectedColor : UnselectedColor;
-        if (RightRotationButton) RightRotationButton.image.color = c ? SelectedColor : UnselectedColor;
+        if (LeftRotationButton) LeftRotationButton.image.color = !cw ? SelectedColor : UnselectedColor;
+        if (RightRotationButton) RightRotationButton.image.color = cw ? SelectedColor : UnselectedColor;
     }
 
     /// <summary>

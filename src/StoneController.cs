@@ -238,7 +238,7 @@ public class StoneController : MonoBehaviour
     }
 
     /// <summary>
-    /// GameFlowManager の ResolveStonePhysicsForTick から計算された結果を反映する
+    /// StoneManager の FixedUpdate から計算された結果を反映する
     /// </summary>
     public void UpdatePhysicalState(Vector3 newVelocity, float newAngularVelocityY, float dt)
     {
@@ -320,10 +320,10 @@ public class StoneController : MonoBehaviour
             float sensitiveFactor = velocity * VolumeSensitivity;
             // A value below 1 for VolumeAttenuationCurve raises quiet levels. For example, speed 1
             // at sensitivity 0.2 gives 0.2^0.5 ≈ 0.45.
-            float threshold = Mathf.Pow(Mathf.Clamp01(sensitiveFactor), VolumeAttenuationCurve);
+            float loudness = Mathf.Pow(Mathf.Clamp01(sensitiveFactor), VolumeAttenuationCurve);
 
             float maxVolume = SlidingVolumeMax;
-            float targetVolume = threshold * maxVolume;
+            float targetVolume = loudness * maxVolume;
 
             float seVol = AudioManager.Instance != null ? AudioManager.Instance.seVolume : 1f;
             StoneAudioSource.volume = Mathf.Clamp01(targetVolume * seVol);
@@ -401,7 +401,7 @@ public class StoneController : MonoBehaviour
         // This prevents a second SetOut or animation for a stone that is already out.
         if (isOut) return;
 
-        // ここで「停止したか」の判定は Manager 側で ResolveStonePhysicsForTick の結果を参照して行ってもいいが、
+        // ここで「停止したか」の判定は Manager 側で FixedUpdate の結果を参照して行ってもいいが、
         // 既存の Manager のフローに合わせて、Manager 側で停止判定と Out 判定を行います。
         if (isLaunched && LogicalPosition.z <= limitHogLineZ)
         {

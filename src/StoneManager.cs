@@ -746,7 +746,7 @@ public class StoneManager : MonoBehaviour
         preShotCenterGuards.Clear();
         // isRedTurn has not flipped yet at this point, so the non-throwing side is the one whose
         // guards are protected.
-        StoneController.Team activeTeam = (isRedTurn) ? StoneController.Team.Yellow : StoneController.Team.Red;
+        StoneController.Team guardTeam = (isRedTurn) ? StoneController.Team.Yellow : StoneController.Team.Red;
 
         StoneController[] allStones = FindObjectsByType<StoneController>(FindObjectsSortMode.None);
         foreach (var sc in allStones)
@@ -755,7 +755,7 @@ public class StoneManager : MonoBehaviour
             Vector3 p = sc.transform.position;
             // A guard lies between z -35 and the tee line (z < 0), outside the house radius, and
             // belongs to the side not throwing.
-            if (sc.IsOut || p.z <= -35f || sc.MyTeam != activeTeam || p.z >= 0f || p.x * p.x + p.z * p.z <= HouseRadiusSquared) continue;
+            if (sc.IsOut || p.z <= -35f || sc.MyTeam != guardTeam || p.z >= 0f || p.x * p.x + p.z * p.z <= HouseRadiusSquared) continue;
             currentGuardStones.Add(sc.gameObject);
             // Centre guards lie within 0.155 of the centre line. FinishCurrentThrow flags a
             // no-tick violation if one of these ends farther out.

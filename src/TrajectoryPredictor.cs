@@ -67,8 +67,8 @@ public class TrajectoryPredictor : MonoBehaviour
             currentLevel = (int)uiManager.DifficultySlider.value;
         }
 
-        float stoneZ = 0.055f;
-        Vector3 currentPos = new Vector3(startPos.x, stoneZ, startPos.z);
+        float stoneY = 0.055f;
+        Vector3 currentPos = new Vector3(startPos.x, stoneY, startPos.z);
 
         // 初速度ベクトル
         float lateralVelocity = directionX * (force / stoneManager.MaxLaunchForce);
@@ -86,7 +86,7 @@ public class TrajectoryPredictor : MonoBehaviour
         List<Vector3> targetPoints = new List<Vector3>();
 
         float minSpeedThresholdSqr = stoneSettings.MinSpeedThresholdForStop * stoneSettings.MinSpeedThresholdForStop;
-        points.Add(new Vector3(currentPos.x, stoneZ + 0.01f, currentPos.z));
+        points.Add(new Vector3(currentPos.x, stoneY + 0.01f, currentPos.z));
 
         // v10.10.6: ターゲット候補となる石を取得
         StoneController[] stones = FindObjectsByType<StoneController>(FindObjectsSortMode.None);
@@ -109,7 +109,7 @@ public class TrajectoryPredictor : MonoBehaviour
             currentVelocity = new Vector3(result.velocity.x, 0, result.velocity.z);
             angularVelocityY = result.angularVelocityY;
             currentPos += currentVelocity * dt;
-            currentPos.y = stoneZ;
+            currentPos.y = stoneY;
 
             // v10.10.6: ターゲット石との衝突を判定 (Level 3)
             if (currentLevel == 2 && hitTarget == null) // Level 3 (Index 2)
@@ -121,7 +121,7 @@ public class TrajectoryPredictor : MonoBehaviour
                     if (stone == null || stone.IsOut || stone.transform.position.z < -35f) continue;
 
                     // 各石の現在位置を使用
-                    Vector3 otherPos = new Vector3(stone.transform.position.x, stoneZ, stone.transform.position.z);
+                    Vector3 otherPos = new Vector3(stone.transform.position.x, stoneY, stone.transform.position.z);
 
                     // Two stone centres closer than 0.3 count as a hit, and the first such stone
                     // in the array is used.
@@ -156,7 +156,7 @@ public class TrajectoryPredictor : MonoBehaviour
 
             // Points are raised 0.08 above the stone height so the line draws on top of the stones
             // rather than inside them.
-            points.Add(new Vector3(currentPos.x, stoneZ + 0.08f, currentPos.z));
+            points.Add(new Vector3(currentPos.x, stoneY + 0.08f, currentPos.z));
 
             // Simulation stops one unit past the back line, so the line never runs far beyond the
             // playing area.
@@ -184,8 +184,8 @@ public class TrajectoryPredictor : MonoBehaviour
         // Returns 0 when settings are missing, the same value as a throw that does not move.
         if (stoneSettings == null || stoneManager == null) return 0f;
 
-        float stoneZ = 0.055f;
-        Vector3 currentPos = new Vector3(startPos.x, stoneZ, startPos.z);
+        float stoneY = 0.055f;
+        Vector3 currentPos = new Vector3(startPos.x, stoneY, startPos.z);
 
         // 初速度ベクトル
         float lateralVelocity = directionX * (force / stoneManager.MaxLaunchForce);
@@ -225,14 +225,14 @@ public class TrajectoryPredictor : MonoBehaviour
     // v10.10.5: 飛ばされた石の軌道をシミュレートし、点を追加
     private void SimulateTargetTrajectory(Vector3 startPos, Vector3 initialVelocity, List<Vector3> points)
     {
-        float stoneZ = 0.055f;
-        Vector3 currentPos = new Vector3(startPos.x, stoneZ, startPos.z);
+        float stoneY = 0.055f;
+        Vector3 currentPos = new Vector3(startPos.x, stoneY, startPos.z);
         Vector3 currentVelocity = new Vector3(initialVelocity.x, 0, initialVelocity.z);
         float dt = Time.fixedDeltaTime;
         float minSpeedThresholdSqr = stoneSettings.MinSpeedThresholdForStop * stoneSettings.MinSpeedThresholdForStop;
 
         // 衝突地点を起点として追加
-        points.Add(new Vector3(currentPos.x, stoneZ + 0.01f, currentPos.z));
+        points.Add(new Vector3(currentPos.x, stoneY + 0.01f, currentPos.z));
 
         for (int i = 0; i < maxTargetSteps; i++)
         {
@@ -249,9 +249,9 @@ public class TrajectoryPredictor : MonoBehaviour
 
             currentVelocity = new Vector3(result.velocity.x, 0, result.velocity.z);
             currentPos += currentVelocity * dt;
-            currentPos.y = stoneZ;
+            currentPos.y = stoneY;
 
-            points.Add(new Vector3(currentPos.x, stoneZ + 0.08f, currentPos.z));
+            points.Add(new Vector3(currentPos.x, stoneY + 0.08f, currentPos.z));
 
             // ハウス外に出たら終了
             if (currentPos.z > stoneSettings.BackLineZ + 1.0f || Mathf.Abs(currentPos.x) > 2.2f) break;
