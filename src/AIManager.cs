@@ -169,9 +169,8 @@ public struct StoneSimulationJob : IJobParallelFor
             for (int i = 1; i < numStones; i++)
             {
                 if (initialStones[i].position.z >= -hr) continue;
-                int j = 0;
                 // The pair index is 0 * 17 + i, the shooter against stone i.
-                float minD = minDists[j * 17 + i];
+                float minD = minDists[i];
                 if (minD > 0.09f && minD < safetyMarginSq) { isUnstable = true; break; }
             }
         }
@@ -374,7 +373,7 @@ public class AIManager : MonoBehaviour
         if (s == null) s = scoringSettings;
         StoneController.Team myTeam = stoneManager.IsRedTurn ? StoneController.Team.Red : StoneController.Team.Yellow;
         // Hammer is the side that does not throw first.
-        bool isHammer = (stoneManager.IsRedFirst == (myTeam == StoneController.Team.Red)) == false;
+        bool isHammer = stoneManager.IsRedFirst != (myTeam == StoneController.Team.Red);
 
         var c1 = GenerateCoarseCandidates();
         var b1 = RunSearch(c1, myTeam, isHammer, s);

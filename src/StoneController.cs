@@ -322,8 +322,7 @@ public class StoneController : MonoBehaviour
             // at sensitivity 0.2 gives 0.2^0.5 ≈ 0.45.
             float loudness = Mathf.Pow(Mathf.Clamp01(sensitiveFactor), VolumeAttenuationCurve);
 
-            float maxVolume = SlidingVolumeMax;
-            float targetVolume = loudness * maxVolume;
+            float targetVolume = loudness * SlidingVolumeMax;
 
             float seVol = AudioManager.Instance != null ? AudioManager.Instance.seVolume : 1f;
             StoneAudioSource.volume = Mathf.Clamp01(targetVolume * seVol);

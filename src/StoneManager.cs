@@ -1095,7 +1095,7 @@ public class StoneManager : MonoBehaviour
             int yIdx = yellowStoneStock.IndexOf(sc.gameObject);
             if (yIdx >= 0 && yIdx >= yellowStonesThrown) isReservedStock = true;
             if (isReservedStock) continue;
-            if (sc.transform.position.z > -43f)
+            if (sc.transform.position.z > ValidBoardZThreshold)
             {
                 SaveLoadManager.StoneSaveData s = new SaveLoadManager.StoneSaveData();
                 s.name = sc.name; s.teamInt = (int)sc.MyTeam; s.position = sc.transform.position; s.rotation = sc.transform.rotation;
@@ -1193,7 +1193,7 @@ public class StoneManager : MonoBehaviour
                 // Board stones are matched by name, so stone names must stay unique on the board.
                 StoneController sc = activeBoardStones.Find(s => s.name == sim.name);
                 if (sc != null) { 
-                    sc.SetLogicalPosition(sim.position); sc.transform.position = sim.position; sc.transform.position = sim.position; 
+                    sc.SetLogicalPosition(sim.position); sc.transform.position = sim.position; 
 
                     // EvolutionManager実行中は映像を消す
                     if (evolutionManager != null && evolutionManager.isEvolutionActive)
