@@ -1,7 +1,7 @@
 using UnityEngine;
 
 /// <summary>
-/// カメラ制御スクリプト v13.9.4 (Evolution Stable & Dynamic Follow)
+/// カメラ制御スクリプト (Evolution Stable & Dynamic Follow)
 /// </summary>
 public class CameraController : MonoBehaviour
 {

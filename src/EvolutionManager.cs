@@ -9,7 +9,7 @@ using UnityEngine;
 using UnityEngine.UI;
 
 /// <summary>
-/// AI学習・進化進行管理システム v13.7.1
+/// AI学習・進化進行管理システム
 /// 演出スキップによる高速化を実装
 /// </summary>
 public class EvolutionManager : MonoBehaviour
@@ -48,7 +48,7 @@ public class EvolutionManager : MonoBehaviour
     public Button stopEvolutionButton;
     private bool isStopRequested = false;
 
-    // v13.7.1 演出スキップ用
+    // 演出スキップ用
     [Header("v13.7.1 演出スキップ管理")]
     private List<MonoBehaviour> visualComponents = new List<MonoBehaviour>();
     
@@ -230,7 +230,7 @@ public class EvolutionManager : MonoBehaviour
 
         stoneManager.ProcessSetButton();
 
-        // v13.7.1 演出スキップ有効
+        // 演出スキップ有効
         if (isEvolutionActive)
         {
             yield return null;

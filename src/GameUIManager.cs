@@ -222,7 +222,7 @@ public class GameUIManager : MonoBehaviour
             _cachedScoreboardManager.SetScoreboardActive(true);
         }
 
-        // v13.13.13 オープニング/タイトル画面の追加調整：
+        // オープニング/タイトル画面の追加調整：
         // まずは「初期表示時のチラ見え」を防止するため、
         // 全体を優先的に非表示（アルファ0・オブジェクトOFF）にします。
         if (TitlePanel != null)
@@ -519,7 +519,7 @@ public class GameUIManager : MonoBehaviour
                 });
             }
 
-            // v11.6.0 FGZ選択肢への修正
+            // FGZ選択肢への修正
             if (FGZOkButton != null) FGZOkButton.onClick.AddListener(() => { stoneManager.ExecuteFGZPenalty(); if (FGZPanel != null) FGZPanel.SetActive(false); });
             if (FGZUndoButton != null) FGZUndoButton.onClick.AddListener(() => { stoneManager.RelocateStonesToPreviousState(); if (FGZPanel != null) FGZPanel.SetActive(false); });
 
@@ -572,7 +572,7 @@ public class GameUIManager : MonoBehaviour
             }
         }
 
-        // v11.6.0 自身のインスペクター値または遷移を介した終了確認ボタン
+        // 自身のインスペクター値または遷移を介した終了確認ボタン
         if (QuitButton != null)
         {
             QuitButton.onClick.RemoveAllListeners();
@@ -627,7 +627,7 @@ public class GameUIManager : MonoBehaviour
             }
         }
 
-        // v13.13.27 マウス・タッチ操作によるハイライト同期と各種ボタンのホバーリスナー登録
+        // マウス・タッチ操作によるハイライト同期と各種ボタンのホバーリスナー登録
         SetupHoverEffects();
     }
     /// <summary>
@@ -764,7 +764,7 @@ public class GameUIManager : MonoBehaviour
 
         if (TitlePromptText != null) TitlePromptText.enabled = false;
 
-        // v13.13.27 「戻る」終了時の状態を、初回起動時と完全に同じ状態に復元
+        // 「戻る」終了時の状態を、初回起動時と完全に同じ状態に復元
         if (StartPanel != null) StartPanel.SetActive(true);
         currentTitleMenuIndex = 0;
         UpdateTitleMenuVisuals();
@@ -778,7 +778,7 @@ public class GameUIManager : MonoBehaviour
     }
 
     // ========================================================
-    // v13.13.27 タイトル画面スタートパネル専用の巡回表示ビジュアル更新
+    // タイトル画面スタートパネル専用の巡回表示ビジュアル更新
     // ========================================================
     private void UpdateTitleMenuVisuals()
     {
@@ -797,7 +797,7 @@ public class GameUIManager : MonoBehaviour
     }
 
     /// <summary>
-    /// v13.13.16 オープニングルーチン
+    /// オープニングルーチン
     /// タイトル背景を表示し、スタートパネルを表示して Start/Exit の選択待ち状態にする
     /// </summary>
     private IEnumerator OpeningRoutine()
@@ -811,7 +811,6 @@ public class GameUIManager : MonoBehaviour
         // 「Press Enter」文字は非表示にしておく
         if (TitlePromptText != null) TitlePromptText.enabled = false;
 
-        // v13.13.27
         if (StartPanel != null) StartPanel.SetActive(true);
         currentTitleMenuIndex = 0;
         UpdateTitleMenuVisuals();
@@ -852,7 +851,7 @@ public class GameUIManager : MonoBehaviour
     }
 
     // ========================================================
-    // v11.8.0 メニューパネル開閉中の排他的操作系処理（二段階確認・パネル連鎖ガード）
+    // メニューパネル開閉中の排他的操作系処理（二段階確認・パネル連鎖ガード）
     // ========================================================
     private void HandleMenuPanelInput()
     {
@@ -860,7 +859,7 @@ public class GameUIManager : MonoBehaviour
         Vector2 navInput = moveAction.action.ReadValue<Vector2>();
         if (navInput == Vector2.zero && Gamepad.current != null) navInput = Gamepad.current.leftStick.ReadValue();
 
-        // 1. 終了確認子パネル (v11.8.0)
+        // 1. 終了確認子パネル
         if (QuitConfirmPanel != null && QuitConfirmPanel.activeSelf)
         {
             HandleTwoChoiceInput(ref isQuitConfirmOkSelected, QuitConfirmOKButton, QuitConfirmCancelButton, navInput);
@@ -930,7 +929,7 @@ public class GameUIManager : MonoBehaviour
             // メニューパネルが閉じている（マウスで閉じるボタンを押した等）状態であれば、親パネルとして制御
             if (MenuPanel == null || !MenuPanel.activeSelf)
             {
-                // v11.8.3修正：中間点から直接次のエンドを進行させる
+                // 中間点から直接次のエンドを進行させる
                 if (IsConfirmPressed() && NextEndOKButton != null) NextEndOKButton.onClick.Invoke();
                 return;
             }
@@ -972,7 +971,7 @@ public class GameUIManager : MonoBehaviour
         }
     }
     /// <summary>
-    /// v11.8.0 2択ダイアログパネルの共通標準ハンドラ（Yes/No、やめる/わかった、戻る/元に戻すを左右で切り替え可能）
+    /// 2択ダイアログパネルの共通標準ハンドラ（Yes/No、やめる/わかった、戻る/元に戻すを左右で切り替え可能）
     /// </summary>
     private void HandleTwoChoiceInput(ref bool okSelectedFlag, Button okBtn, Button cancelBtn, Vector2 navInput)
     {
@@ -1000,7 +999,7 @@ public class GameUIManager : MonoBehaviour
     }
 
     /// <summary>
-    /// v11.8.0 2択ダイアログの選択ハイライトビジュアルを同期制御
+    /// 2択ダイアログの選択ハイライトビジュアルを同期制御
     /// </summary>
     private void UpdateTwoChoiceVisuals(bool okSelected, Button okBtn, Button cancelBtn)
     {
@@ -1123,13 +1122,13 @@ public class GameUIManager : MonoBehaviour
             if ((MenuPanel != null && MenuPanel.activeSelf) || IsAnyPanelActive())
             {
                 HandleMenuPanelInput();
-                // v11.8.0 パネル開閉中はドラッグやフリック入力を遮断する
+                // パネル開閉中はドラッグやフリック入力を遮断する
             }
         }
         // 音量操作は最優先で常にアクティブとして扱う
         HandleVolumeControlInput();
 
-        // --- v13.13.7 投擲パラメータ操作 ---
+        // --- 投擲パラメータ操作 ---
         // メニュー系パネル(SettingsPanel, VictoryPanel, ConcedePanel, その他確認パネル等)が1つも開いていない、
         // かつ AI探索中でもないという条件を統合した絶対的なガードを置く。
         if (!IsAnyPanelActive() && stoneManager != null && stoneManager.CurrentGameState == StoneManager.GameState.ReadyToLaunch && !stoneManager.IsAITurn())
@@ -1140,7 +1139,7 @@ public class GameUIManager : MonoBehaviour
         {
             isDragging = false;
         }
-        // --- v13.13.7 投擲パラメータ操作 (左スティックによるUI変化優先 / 右スティックは操作盤へ) ---
+        // --- 投擲パラメータ操作 (左スティックによるUI変化優先 / 右スティックは操作盤へ) ---
         if (!IsAnyPanelActive() && moveAction != null && moveAction.action.enabled) // 左スティック・ゲーム操作用（これまで通り）
         {
             Vector2 rawLeftStick = moveAction.action.ReadValue<Vector2>();
@@ -1196,7 +1195,7 @@ public class GameUIManager : MonoBehaviour
     }
 
     /// <summary>
-    /// v13.13.7 マウス左ボタンドラッグ ＆ タッチ(スワイプ)操作によるスクリーンドラッグ更新処理
+    /// マウス左ボタンドラッグ ＆ タッチ(スワイプ)操作によるスクリーンドラッグ更新処理
     /// </summary>
     private void HandleScreenDragInput()
     {
@@ -1508,7 +1507,7 @@ public class GameUIManager : MonoBehaviour
             || (MenuPanel && MenuPanel.activeSelf)
             || (FGZPanel && FGZPanel.activeSelf)
             || (NoTickPanel && NoTickPanel.activeSelf)
-            || (TitlePanel && TitlePanel.activeSelf); // v13.13.11 TitlePanel 自身がアクティブであること
+            || (TitlePanel && TitlePanel.activeSelf); // TitlePanel 自身がアクティブであること
     }
 
 
@@ -1530,7 +1529,7 @@ public class GameUIManager : MonoBehaviour
             MessagePanel?.SetActive(!string.IsNullOrEmpty(message));
         }
 
-        // v11.8.0 反則・FGZプロンプト表示時の自動カーソル初期化
+        // 反則・FGZプロンプト表示時の自動カーソル初期化
         if (FGZPanel)
         {
             FGZPanel.SetActive(newState == StoneManager.GameState.FGZViolation);
@@ -1621,7 +1620,7 @@ public class GameUIManager : MonoBehaviour
         bool isThrowing = (newState == StoneManager.GameState.Throwing);
         bool isMenuOpen = (MenuPanel != null && MenuPanel.activeSelf);
 
-        // 子モーダルパネル判定 ([v11.8.0 最優先ブロッカー条件])
+        // 子モーダルパネル判定 (最優先ブロッカー条件)
         bool isAnySubModalOpen = (VictoryPanel && VictoryPanel.activeSelf)
                               || (ConcedePanel && ConcedePanel.activeSelf)
                               || (UndoConfirmPanel && UndoConfirmPanel.activeSelf)
@@ -1636,7 +1635,7 @@ public class GameUIManager : MonoBehaviour
         bool isBlockedByModalOrMenu = isAnySubModalOpen || (isAI && !isMenuOpen);
 
         // ==========================================
-        // v13.13.7 排他的制御ルール適用
+        // 排他的制御ルール適用
         // ==========================================
         if (MenuOpenButton) MenuOpenButton.interactable = (!isAnySubModalOpen && !isThrowing);
 

@@ -12,7 +12,7 @@ public struct ShotJobData
     public Vector3 finalShooterPos;
     public bool shooterOut;
 
-    // v10.10.9: デバッグ用追加フィールド
+    // デバッグ用追加フィールド
     public float debug_BaseScore;
     public float debug_AttackBonus;
     public float debug_Penalty;

@@ -21,12 +21,12 @@ public class ScoreboardManager : MonoBehaviour
     public GameObject RedHammerIcon;
     public GameObject YellowHammerIcon;
 
-    // v6.4.2 追加: エンド・エリミネーション用スコアテキスト参照
+    // エンド・エリミネーション用スコアテキスト参照
     [Header("v6.4.2 追加: EEスコア参照")]
     public TextMeshProUGUI RedEEScoreText;
     public TextMeshProUGUI YellowEEScoreText;
 
-    // v10.11.0 画像オブジェクト方式用
+    // 画像オブジェクト方式用
     [Header("v10.11.0 残りストーン表示設定")]
     [Tooltip("赤チームのアイコンプレハブ")]
     public GameObject RedStoneIconPrefab;
@@ -37,7 +37,7 @@ public class ScoreboardManager : MonoBehaviour
     [Tooltip("黄アイコンを並べる親オブジェクト")]
     public Transform YellowStonesContainer;
 
-    // v10.11.0 生成後のアイコンを管理する
+    // 生成後のアイコンを管理する
     private List<GameObject> redIconList = new List<GameObject>();
     private List<GameObject> yellowIconList = new List<GameObject>();
 
@@ -89,7 +89,7 @@ public class ScoreboardManager : MonoBehaviour
             columns.Add(entry);
         }
 
-        // v6.4.2 追加: EEスコアを初期化
+        // EEスコアを初期化
         if (RedEEScoreText != null) RedEEScoreText.text = "";
         if (YellowEEScoreText != null) YellowEEScoreText.text = "";
 
@@ -98,7 +98,7 @@ public class ScoreboardManager : MonoBehaviour
     }
 
     /// <summary>
-    /// v10.11.0 追加：試合開始時に「赤・黄」のストーンアイコンを全て生成して配置する
+    /// 試合開始時に「赤・黄」のストーンアイコンを全て生成して配置する
     /// </summary>
     public void ResetStoneIcons(int maxCount)
     {
@@ -126,7 +126,7 @@ public class ScoreboardManager : MonoBehaviour
     }
 
     /// <summary>
-    /// v10.11.0 追加：投げた本数に合わせて「アイコンの色」を変更する（消さない）
+    /// 投げた本数に合わせて「アイコンの色」を変更する（消さない）
     /// </summary>
     public void UpdateRemainingStones(int redThrown, int yellowThrown, int maxCount)
     {
@@ -159,7 +159,7 @@ public class ScoreboardManager : MonoBehaviour
         }
     }
 
-    // v6.4.2 修正: エンド結果の表示ロジックをエリミネーション(Step 1-1) / エンド終了(Step 1-7) の
+    // エンド結果の表示ロジックをエリミネーション / エンド終了 の
     // 流れに合わせて整理しました.
     public void UpdateEndScore(int endNumber, int redScore, int yellowScore)
     {
@@ -169,13 +169,13 @@ public class ScoreboardManager : MonoBehaviour
         // the EE texts, and end 0 or less is ignored.
         if (index >= 0 && index < columns.Count)
         {
-            // Step 1-7: エンド完全終了時は通常のスコアボード（メインマトリックス）を使用する
+            // エンド完全終了時は通常のスコアボード（メインマトリックス）を使用する
             columns[index].RedScore.text = redScore.ToString();
             columns[index].YellowScore.text = yellowScore.ToString();
         }
         else if (index >= columns.Count)
         {
-            // Step 1-1: エリミネーション判定時は専用の各EEスコアボードを使用する
+            // エリミネーション判定時は専用の各EEスコアボードを使用する
             if (RedEEScoreText != null) RedEEScoreText.text = redScore.ToString();
             if (YellowEEScoreText != null) YellowEEScoreText.text = yellowScore.ToString();
         }

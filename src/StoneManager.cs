@@ -167,7 +167,7 @@ public class StoneManager : MonoBehaviour
     private int prevYellowStonesThrown;
     private bool violationDetectedThisThrow = false;
 
-    // v13.5.1: プロパティ化し、変更理由を内包するイベントを定義
+    // プロパティ化し、変更理由を内包するイベントを定義
     public enum GameState
     {
         Initialize,
@@ -627,7 +627,7 @@ public class StoneManager : MonoBehaviour
         // Both sides have thrown every stone, so the end is over.
         if (redStonesThrown >= MaxStonesPerTeam && yellowStonesThrown >= MaxStonesPerTeam)
         {
-            // v13.5.1: 学習時のボタン操作待ちを回避し、スコア精算を先に走らせる
+            // 学習時のボタン操作待ちを回避し、スコア精算を先に走らせる
             if (evolutionManager != null && evolutionManager.isEvolutionActive)
             {
                 CalculateEndScore();

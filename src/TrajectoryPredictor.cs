@@ -9,7 +9,7 @@ public class TrajectoryPredictor : MonoBehaviour
 
     [Header("シミュレーション設定")]
     public int maxSteps = 1500;
-    public int maxTargetSteps = 1500; // v10.10.4: 飛ばされた石の軌道予測用
+    public int maxTargetSteps = 1500; // 飛ばされた石の軌道予測用
 
     [Header("参照設定")]
     public StoneController stoneSettings;
@@ -53,13 +53,13 @@ public class TrajectoryPredictor : MonoBehaviour
     }
 
     /// <summary>
-    /// v10.10.0: StoneControllerの物理計算を直接使用して軌道をシミュレート
+    /// StoneControllerの物理計算を直接使用して軌道をシミュレート
     /// </summary>
     public void UpdateTrajectory(Vector3 startPos, float force, float directionX, float rotation, float curlScale)
     {
         if (stoneSettings == null || lineRenderer == null || stoneManager == null) return;
 
-        // v10.10.0: 難易度を取得
+        // 難易度を取得
         int currentLevel = 0; // デフォルトはLevel1
         GameUIManager uiManager = FindFirstObjectByType<GameUIManager>();
         if (uiManager != null && uiManager.DifficultySlider != null)
@@ -88,7 +88,7 @@ public class TrajectoryPredictor : MonoBehaviour
         float minSpeedThresholdSqr = stoneSettings.MinSpeedThresholdForStop * stoneSettings.MinSpeedThresholdForStop;
         points.Add(new Vector3(currentPos.x, stoneY + 0.01f, currentPos.z));
 
-        // v10.10.6: ターゲット候補となる石を取得
+        // ターゲット候補となる石を取得
         StoneController[] stones = FindObjectsByType<StoneController>(FindObjectsSortMode.None);
         StoneController hitTarget = null;
 
@@ -98,7 +98,7 @@ public class TrajectoryPredictor : MonoBehaviour
             // point.
             if (currentVelocity.sqrMagnitude < minSpeedThresholdSqr) break;
 
-            // v10.10.0: StoneController.UpdateStonePhysics を呼び出す
+            // StoneController.UpdateStonePhysics を呼び出す
             var result = StoneController.UpdateStonePhysics(
                 currentVelocity, angularVelocityY, dt, stoneSettings.FrictionFactor,
                 stoneSettings.QuadraticDragCoefficient, stoneSettings.RotationDampingFactor, stoneSettings.CurlFactor,
@@ -111,7 +111,7 @@ public class TrajectoryPredictor : MonoBehaviour
             currentPos += currentVelocity * dt;
             currentPos.y = stoneY;
 
-            // v10.10.6: ターゲット石との衝突を判定 (Level 3)
+            // ターゲット石との衝突を判定 (Level 3)
             if (currentLevel == 2 && hitTarget == null) // Level 3 (Index 2)
             {
                 foreach (var stone in stones)
@@ -143,7 +143,7 @@ public class TrajectoryPredictor : MonoBehaviour
                         // シューターの速度を更新
                         currentVelocity = new Vector3(collisionResult.v1After.x, 0, collisionResult.v1After.z);
 
-                        // v10.10.5: ターゲットの軌道をシミュレート
+                        // ターゲットの軌道をシミュレート
                         Vector3 targetVelocity = new Vector3(collisionResult.v2After.x, 0, collisionResult.v2After.z);
                         SimulateTargetTrajectory(otherPos, targetVelocity, targetPoints);
 
@@ -167,7 +167,7 @@ public class TrajectoryPredictor : MonoBehaviour
         lineRenderer.positionCount = points.Count;
         lineRenderer.SetPositions(points.ToArray());
 
-        // ターゲットの軌道を描画 (v10.10.5)
+        // ターゲットの軌道を描画
         if (targetLineRenderer != null)
         {
             // Without a hit, targetPoints is empty and this clears any earlier target line.
@@ -177,7 +177,7 @@ public class TrajectoryPredictor : MonoBehaviour
     }
 
     /// <summary>
-    /// v10.10.13-New: 物理法則に基づいた最終的な予測飛距離（Z座標の変化量）を計算して返す
+    /// 物理法則に基づいた最終的な予測飛距離（Z座標の変化量）を計算して返す
     /// </summary>
     public float GetPredictedDistanceZ(Vector3 startPos, float force, float directionX, float rotation)
     {
@@ -222,7 +222,7 @@ public class TrajectoryPredictor : MonoBehaviour
         return currentPos.z - startPos.z;
     }
 
-    // v10.10.5: 飛ばされた石の軌道をシミュレートし、点を追加
+    // 飛ばされた石の軌道をシミュレートし、点を追加
     private void SimulateTargetTrajectory(Vector3 startPos, Vector3 initialVelocity, List<Vector3> points)
     {
         float stoneY = 0.055f;
@@ -238,7 +238,7 @@ public class TrajectoryPredictor : MonoBehaviour
         {
             if (currentVelocity.sqrMagnitude < minSpeedThresholdSqr) break;
 
-            // v10.10.0: StoneController.UpdateStonePhysics を呼び出す (回転は0)
+            // StoneController.UpdateStonePhysics を呼び出す (回転は0)
             var result = StoneController.UpdateStonePhysics(
                 currentVelocity, 0f, dt, stoneSettings.FrictionFactor,
                 stoneSettings.QuadraticDragCoefficient, 0f, 0f,
